@@ -1,0 +1,177 @@
+using System.Collections.Generic;
+using System.Threading;
+using Xunit;
+
+namespace CorWX
+{
+    public class LoaderTests : EngineTest
+    {
+        [Fact]
+        public void RandomPlacementKeepsMinDistanceUntilTheCoreIsFull()
+        {
+            engine.CoreSize = 1000;
+            engine.MinDistance = 100;
+            engine.RebuildCore();
+            List<int> starts = new List<int>();
+            while (Load(" jmp 0\n") == Engine.ErrorState.Normal)
+                starts.Add(recorder.repaints[recorder.repaints.Count - 1].Key);
+
+            Assert.Equal(Engine.ErrorState.MinDistance, Load(" jmp 0\n"));
+            Assert.Equal(starts.Count, engine.QueuesCount);
+            starts.Sort();
+            // Across the core's end too: the last warrior keeps its distance from the first.
+            starts.Add(starts[0] + engine.CoreSize);
+            for (int i = 1; i < starts.Count; i++)
+                Assert.True(starts[i] - starts[i - 1] >= engine.MinDistance, string.Join(", ", starts));
+        }
+
+        [Fact]
+        public void FixedPlacementStepsBySeparation()
+        {
+            Separate(100);
+
+            Assert.Equal(0, LoadAt(" jmp 0\n"));
+            Assert.Equal(101, LoadAt(" dat 0\n dat 0\n"));
+            Assert.Equal(202, LoadAt(" jmp 0\n"));
+        }
+
+        [Fact]
+        public void RefusesAWarriorThatBreaksALimit()
+        {
+            engine.MaxLength = 2;
+            Assert.Equal(Engine.ErrorState.MaxLength, Load(" dat 0\n dat 0\n dat 0\n"));
+
+            engine.MaxLength = 200;
+            Separate(1);
+            Assert.Equal(Engine.ErrorState.Separation, Load(" dat 0\n dat 0\n dat 0\n"));
+            Assert.Equal(0, engine.QueuesCount);
+        }
+    }
+
+    public class BattleTests : EngineTest
+    {
+        [Fact]
+        public void TheWarriorThatDiesLeavesTheOtherAlone()
+        {
+            Separate(100);
+            Load(" dat 0\n");
+            Load(" jmp 0\n");
+
+            engine.Start();
+
+            Engine.Warrior winner;
+            Assert.Equal(1, engine.QueuesCount);
+            Assert.True(engine.QueuesAtID(1, out winner));
+            Assert.Contains(new KeyValuePair<byte, bool>(0, false), recorder.taskChanges);
+            Assert.Equal(1, recorder.started);
+            Assert.Equal(1, recorder.finished);
+            Assert.Empty(recorder.errors);
+        }
+
+        [Fact]
+        public void TwoLoopersTieAtMaxCycles()
+        {
+            engine.MaxCycles = 50;
+            Separate(100);
+            Load(" jmp 0\n");
+            Load(" jmp 0\n");
+
+            engine.Start();
+
+            Assert.Equal(2, engine.QueuesCount);
+            Assert.Equal(50, recorder.cycles);
+        }
+
+        [Fact]
+        public void SplitAddsProcessesUpToMaxProcesses()
+        {
+            engine.MaxProcesses = 5;
+            engine.MaxCycles = 20;
+            Separate(100);
+            Load(" spl 0\n jmp -1\n");
+            Load(" jmp 0\n");
+
+            engine.Start();
+
+            Engine.Warrior splitter;
+            engine.QueuesAtID(0, out splitter);
+            Assert.Equal(5, splitter.TaskCount);
+            Assert.Equal(4, recorder.taskChanges.FindAll(change => change.Key == 0 && change.Value).Count);
+        }
+
+        [Fact]
+        public void DivisionByZeroEndsTheProcess()
+        {
+            Separate(100);
+            Load(" div #0, 1\n jmp -1\n");
+            Load(" jmp 0\n");
+
+            engine.Start();
+
+            Engine.Warrior survivor;
+            Assert.Equal(1, engine.QueuesCount);
+            Assert.True(engine.QueuesAtID(1, out survivor));
+            Assert.Contains(new KeyValuePair<byte, bool>(0, false), recorder.taskChanges);
+        }
+
+        [Fact]
+        public void StepModeStopsAfterOneRound()
+        {
+            Separate(100);
+            Load(" jmp 0\n");
+            Load(" jmp 0\n");
+            ManualResetEvent done = new ManualResetEvent(false);
+            engine.backgroundWorker.RunWorkerCompleted += (sender, e) => done.Set();
+            engine.step = true;
+            recorder.repaints.Clear();
+
+            engine.backgroundWorker.RunWorkerAsync();
+
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(1, recorder.cycles);
+            Assert.Equal(1, recorder.Painted(Engine.colors[0]));
+            Assert.Equal(1, recorder.Painted(Engine.colors[1]));
+            Assert.False(engine.IsBusy);
+        }
+    }
+
+    public class SettingsTests : EngineTest
+    {
+        [Fact]
+        public void SettersFallBackToTheCoreSize()
+        {
+            engine.ReadDistance = 3000;
+            engine.MaxLength = 9000;
+
+            Assert.Equal(8000, engine.ReadDistance);
+            Assert.Equal(8000, engine.MaxLength);
+        }
+
+        [Fact]
+        public void RebuildCoreFillsByInitialInstructionModifier()
+        {
+            Engine.Instruction mov = new Engine.Instruction();
+            mov.opcode = Engine.Opcode.MOV;
+            mov.modifier = Engine.Modifier.I;
+            mov.bNumber = 7830;
+            engine.InitialInstruction = mov;
+            engine.RebuildCore();
+            Assert.Equal(mov, engine.CoreAt(4321));
+
+            Load(" spl 0\n");
+            engine.InitialInstructionModifier = 1;
+            engine.CoreSize = 9000;
+            engine.RebuildCore();
+            Assert.Equal(Engine.Opcode.SPL, engine.CoreAt(0).opcode);
+            Assert.Equal(mov, engine.CoreAt(8999));
+            Assert.Equal(0, engine.QueuesCount);
+
+            engine.InitialInstructionModifier = 2;
+            engine.RebuildCore();
+            HashSet<Engine.Instruction> cells = new HashSet<Engine.Instruction>();
+            for (int i = 0; i < 100; i++)
+                cells.Add(engine.CoreAt(i));
+            Assert.True(cells.Count > 50);
+        }
+    }
+}
