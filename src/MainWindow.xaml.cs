@@ -131,6 +131,7 @@ namespace CorWX
         {
             menuItemLoad.IsEnabled = !running;
             menuItemClear.IsEnabled = !running;
+            menuItemSettings.IsEnabled = !running;
             listBoxWarriors.IsEnabled = !running;
             Engine.Warrior warrior;
             if (running) textBlockResult.Text = "Running";
@@ -238,6 +239,83 @@ namespace CorWX
         private void menuItemStop_Click(object sender, RoutedEventArgs e)
         {
             engine.backgroundWorker.CancelAsync();
+        }
+
+        /// <summary>
+        /// Shows the engine's settings in a WindowSetup and, on OK, sets them on the engine,
+        /// CoreSize first since the other setters check against it, and rebuilds the core.
+        /// </summary>
+        private void menuItemSettings_Click(object sender, RoutedEventArgs e)
+        {
+            WindowSetup setup = new WindowSetup();
+            setup.Owner = this;
+            setup.numericUpDownCoreSize.Value = engine.CoreSize;
+            setup.numericUpDownMaxCycles.Value = engine.MaxCycles;
+            setup.numericUpDownMaxLength.Value = engine.MaxLength;
+            setup.numericUpDownMaxProcesses.Value = engine.MaxProcesses;
+            setup.numericUpDownMinDistance.Value = engine.MinDistance;
+            setup.numericUpDownReadDistance.Value = engine.ReadDistance;
+            setup.checkBoxRead.IsChecked = engine.ReadDistance == engine.CoreSize;
+            setup.numericUpDownWriteDistance.Value = engine.WriteDistance;
+            setup.checkBoxWrite.IsChecked = engine.WriteDistance == engine.CoreSize;
+            setup.numericUpDownSeparation.Value = engine.Separation;
+            setup.checkBoxSeparation.IsChecked = engine.SeparationModifier == 0;
+            setup.numericUpDownWarriors.Value = engine.Warriors;
+            Engine.Instruction instruction = engine.InitialInstruction;
+            setup.comboBoxInitialInstruction.SelectedIndex = 0;
+            setup.comboBoxOpcode.SelectedValue = instruction.opcode.ToString();
+            setup.comboBoxModifier.SelectedValue = instruction.modifier.ToString();
+            setup.comboBoxAMode.SelectedValue = Parser.modes[(int)instruction.aMode].ToString();
+            setup.numericUpDownANumber.Value = instruction.aNumber;
+            setup.comboBoxBMode.SelectedValue = Parser.modes[(int)instruction.bMode].ToString();
+            setup.numericUpDownBNumber.Value = instruction.bNumber;
+            if (setup.DoModal() != WindowSetup.Ok) return;
+
+            engine.CoreSize = (int)setup.numericUpDownCoreSize.Value;
+            engine.MaxCycles = (int)setup.numericUpDownMaxCycles.Value;
+            engine.MaxLength = (int)setup.numericUpDownMaxLength.Value;
+            engine.MaxProcesses = (int)setup.numericUpDownMaxProcesses.Value;
+            engine.MinDistance = (int)setup.numericUpDownMinDistance.Value;
+            engine.ReadDistance = (int)setup.numericUpDownReadDistance.Value;
+            engine.WriteDistance = (int)setup.numericUpDownWriteDistance.Value;
+            if (setup.checkBoxSeparation.IsChecked == true) engine.SeparationModifier = 0;
+            else engine.SeparationModifier = 1;
+            engine.Separation = (int)setup.numericUpDownSeparation.Value;
+            engine.Warriors = (byte)setup.numericUpDownWarriors.Value;
+            instruction = new Engine.Instruction();
+            switch (setup.comboBoxInitialInstruction.SelectedIndex)
+            {
+                case (0):
+                    // SEQ is CMP, as the Parser reads it; a name the engine lacks stays DAT, as in
+                    // the Loader.
+                    string name = (string)setup.comboBoxOpcode.SelectedValue;
+                    if (name == "SEQ") name = "CMP";
+                    for (int i = 0; i < Engine.opcode.Length; i++) if (Engine.opcode[i].ToString() == name) instruction.opcode = Engine.opcode[i];
+                    instruction.modifier = (Engine.Modifier)Enum.Parse(typeof(Engine.Modifier), (string)setup.comboBoxModifier.SelectedValue);
+                    instruction.aMode = Engine.mode[Array.IndexOf(Parser.modes, ((string)setup.comboBoxAMode.SelectedValue)[0])];
+                    instruction.aNumber = (int)setup.numericUpDownANumber.Value;
+                    instruction.bMode = Engine.mode[Array.IndexOf(Parser.modes, ((string)setup.comboBoxBMode.SelectedValue)[0])];
+                    instruction.bNumber = (int)setup.numericUpDownBNumber.Value;
+                    break;
+                case (1):
+                    // MOV.I $0, $-170, the negative number taken modulo the core size.
+                    instruction.opcode = Engine.Opcode.MOV;
+                    instruction.modifier = Engine.Modifier.I;
+                    instruction.aMode = Engine.Mode.Direct;
+                    instruction.bMode = Engine.Mode.Direct;
+                    instruction.bNumber = engine.CoreSize - 170;
+                    break;
+                case (2):
+                    // DAT.F $1, $0
+                    instruction.modifier = Engine.Modifier.F;
+                    instruction.aMode = Engine.Mode.Direct;
+                    instruction.aNumber = 1;
+                    instruction.bMode = Engine.Mode.Direct;
+                    break;
+            }
+            engine.InitialInstruction = instruction;
+            engine.RebuildCore();
+            NewCore();
         }
 
         private void menuItemAbout_Click(object sender, RoutedEventArgs e)

@@ -138,11 +138,11 @@ namespace CorWX
             checkBoxSeparation.IsChecked = true;
             numericUpDownWarriors.Value = 2;
             comboBoxInitialInstruction.SelectedIndex = 0;
-            comboBoxOpcode.SelectedItem = "DAT";
-            comboBoxModifier.SelectedItem = "F";
-            comboBoxAMode.SelectedItem = "$";
+            comboBoxOpcode.SelectedValue = "DAT";
+            comboBoxModifier.SelectedValue = "F";
+            comboBoxAMode.SelectedValue = "$";
             numericUpDownANumber.Value = 0;
-            comboBoxBMode.SelectedItem = "$";
+            comboBoxBMode.SelectedValue = "$";
             numericUpDownBNumber.Value = 0;
         }
 
@@ -166,11 +166,11 @@ namespace CorWX
 
             numericUpDownWarriors.Value = 2;
             comboBoxInitialInstruction.SelectedIndex = 0;
-            comboBoxOpcode.SelectedItem = "DAT";
-            comboBoxModifier.SelectedItem = "F";
-            comboBoxAMode.SelectedItem = "#";
+            comboBoxOpcode.SelectedValue = "DAT";
+            comboBoxModifier.SelectedValue = "F";
+            comboBoxAMode.SelectedValue = "#";
             numericUpDownANumber.Value = 0;
-            comboBoxBMode.SelectedItem = "#";
+            comboBoxBMode.SelectedValue = "#";
             numericUpDownBNumber.Value = 0;
         }
 
@@ -193,11 +193,11 @@ namespace CorWX
 
             numericUpDownWarriors.Value = 12;
             comboBoxInitialInstruction.SelectedIndex = 0;
-            comboBoxOpcode.SelectedItem = "DAT";
-            comboBoxModifier.SelectedItem = "F";
-            comboBoxAMode.SelectedItem = "$";
+            comboBoxOpcode.SelectedValue = "DAT";
+            comboBoxModifier.SelectedValue = "F";
+            comboBoxAMode.SelectedValue = "$";
             numericUpDownANumber.Value = 0;
-            comboBoxBMode.SelectedItem = "$";
+            comboBoxBMode.SelectedValue = "$";
             numericUpDownBNumber.Value = 0;
         }
     }
