@@ -216,11 +216,10 @@ namespace CorWX
         public int MinDistance { get { return (minDistance); } set { if (0 <= value && value < CoreSize) minDistance = value; else minDistance = coreSize - 1; } }
         /// <summary>
         /// The read and write limits must divide coreSize so that folding lines up with the wrap;
-        /// any other value, including zero, falls back to coreSize. A zero value makes the modulo
-        /// throw before the fallback.
+        /// any other value, including zero, falls back to coreSize.
         /// </summary>
-        public int ReadDistance { get { return (readDistance); } set { if (0 <= value && value <= CoreSize && CoreSize % value == 0) readDistance = value; else readDistance = coreSize; } }
-        public int WriteDistance { get { return (writeDistance); } set { if (0 <= value && value <= CoreSize && CoreSize % value == 0) writeDistance = value; else writeDistance = coreSize; } }
+        public int ReadDistance { get { return (readDistance); } set { if (0 < value && value <= CoreSize && CoreSize % value == 0) readDistance = value; else readDistance = coreSize; } }
+        public int WriteDistance { get { return (writeDistance); } set { if (0 < value && value <= CoreSize && CoreSize % value == 0) writeDistance = value; else writeDistance = coreSize; } }
         public int Separation { get { return (separation); } set { if (0 <= value && value < CoreSize) separation = value; else separation = coreSize - 1; } }
         public byte Warriors { get { return (warriors); } set { if (0 <= value && value <= byte.MaxValue) warriors = value; } }
 
@@ -251,18 +250,18 @@ namespace CorWX
         }
 
         /// <summary>
-        /// Random.Next excludes its upper bound, so the last opcode, modifier and mode and the
-        /// value coreSize - 1 never occur.
+        /// Random.Next excludes its upper bound, so it is given the lengths and coreSize: every
+        /// opcode, modifier and mode and every value up to coreSize - 1 can occur.
         /// </summary>
         private Instruction PrepareRandomInstruction()
         {
             Instruction instruction;
-            instruction.opcode = opcode[randomizer.Next(0, opcode.Length - 1)];
-            instruction.modifier = modifier[randomizer.Next(0, modifier.Length - 1)];
-            instruction.aMode = mode[randomizer.Next(0, mode.Length - 1)];
-            instruction.aNumber = randomizer.Next(0, CoreSize - 1);
-            instruction.bMode = mode[randomizer.Next(0, mode.Length - 1)];
-            instruction.bNumber = randomizer.Next(0, CoreSize - 1);
+            instruction.opcode = opcode[randomizer.Next(0, opcode.Length)];
+            instruction.modifier = modifier[randomizer.Next(0, modifier.Length)];
+            instruction.aMode = mode[randomizer.Next(0, mode.Length)];
+            instruction.aNumber = randomizer.Next(0, CoreSize);
+            instruction.bMode = mode[randomizer.Next(0, mode.Length)];
+            instruction.bNumber = randomizer.Next(0, CoreSize);
             return (instruction);
         }
 
@@ -348,13 +347,15 @@ namespace CorWX
 
         /// <summary>
         /// Maps a relative offset into the signed window of size limit around the current cell;
-        /// offsets above coreSize - limit/2 are already the negative side and pass through.
+        /// a pointer at or past coreSize (an indirect sum) is first taken modulo coreSize, and
+        /// offsets above coreSize - limit/2 are then already the negative side and pass through.
         /// Example: coreSize 8000, limit 8000: offset 7990 is returned as is; offset 30 gives 30.
         /// With limit 400, offset 250 gives 250 % 400 = 250, above 200, so 250 + 8000 - 400 = 7850,
         /// a backward reach of 150.
         /// </summary>
         private int Fold(int pointer, int limit)
         {
+            pointer %= coreSize;
             if (pointer > coreSize - limit / 2) return (pointer);
             else
             {
@@ -495,15 +496,15 @@ namespace CorWX
                     if (right - left >= 0) skip.Add(i);
                 }
                 if (0 == skip.Count) return (ErrorState.MinDistance);
-                // Next is exclusive at its upper bound, so the last gap listed in skip is never
-                // picked unless it is the only one.
-                i = skip[randomizer.Next(0, skip.Count - 1)];
+                // Next is exclusive at its upper bound, so it is given one past the last gap
+                // listed in skip, and below one past the gap's right end.
+                i = skip[randomizer.Next(0, skip.Count)];
                 left = gaps[i].left;
                 right = gaps[i].right;
                 if (tempInst.Count > minDistance + 1) right -= tempInst.Count - minDistance - 1;
                 // The first warrior always starts at address 0.
                 if (left == 0) start = left;
-                else start = randomizer.Next(left, right);
+                else start = randomizer.Next(left, right + 1);
                 right = gaps[i].right;
                 gaps.RemoveAt(i);
                 // Removes the chosen gap and puts back the parts on either side that still keep
@@ -909,7 +910,9 @@ namespace CorWX
                     result = (operand1 + coreSize - operand2) % coreSize;
                     break;
                 case (Opcode.MUL):
-                    result = (operand1 * operand2) % coreSize;
+                    // The product is taken as a long, since it overflows int for core sizes
+                    // above 46340.
+                    result = (int)((long)operand1 * operand2 % coreSize);
                     break;
                 case (Opcode.DIV):
                     result = operand1 / operand2;
@@ -986,10 +989,11 @@ namespace CorWX
                 }
                 else
                 {
-                    // A warrior with no tasks left is removed; the pointer is moved back so the
-                    // increment below lands on the warrior that slid into this slot.
+                    // A warrior with no tasks left is removed; the pointer is moved back (from
+                    // slot 0 to the last slot) so the increment below lands on the warrior that
+                    // slid into this slot.
                     Queues.RemoveAt(queuePointer);
-                    queuePointer--;
+                    queuePointer = Convert.ToByte((queuePointer + Queues.Count - 1) % Queues.Count);
                 }
                 // When the last warrior was just removed, Queues.Count is zero here and the modulo
                 // throws.

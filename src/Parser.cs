@@ -726,15 +726,15 @@ namespace CorWX
             }
 
             // Replacing every pair once per entry lets definitions that refer to later or earlier
-            // names resolve through nested references. This is a plain substring replace, so a
-            // name that is part of a longer name or of another body is replaced as well. Example:
-            // with A EQU 5 and AB EQU 7, any "AB" inside a body turns into "5B".
+            // names resolve through nested references. Bodies are written as tokens with spaces
+            // around them, so only a whole token is replaced: with A EQU 5 and AB EQU 7, "AB"
+            // inside a body stays "AB".
             for (int j = 0; j < oldReplacedLabel.Count; j++)
             {
                 for (int k = 0; k < oldReplacedLabel.Count; k++)
                 {
                     StringBuilder tmpEquatedLabel = new StringBuilder(oldReplacedLabel[k][1]);
-                    tmpEquatedLabel.Replace(oldReplacedLabel[j][0], oldReplacedLabel[j][1]);
+                    tmpEquatedLabel.Replace(" " + oldReplacedLabel[j][0] + " ", " " + oldReplacedLabel[j][1] + " ");
                     oldReplacedLabel[k][1] = tmpEquatedLabel.ToString();
                 }
             }

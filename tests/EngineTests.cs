@@ -26,6 +26,34 @@ namespace CorWX
         }
 
         [Fact]
+        public void RandomPlacementCanUseEveryGapAndEveryStart()
+        {
+            // After the first warrior at 0, the second one's gap is 499..501.
+            engine.CoreSize = 1000;
+            engine.MinDistance = 498;
+            bool rightEnd = false;
+            for (int round = 0; round < 100 && !rightEnd; round++)
+            {
+                engine.RebuildCore();
+                LoadAt(" jmp 0\n");
+                rightEnd = LoadAt(" jmp 0\n") == 501;
+            }
+            Assert.True(rightEnd);
+
+            // A second warrior at 202..798 leaves a usable gap below it and one above it.
+            engine.MinDistance = 100;
+            bool above = false;
+            for (int round = 0; round < 100 && !above; round++)
+            {
+                engine.RebuildCore();
+                LoadAt(" jmp 0\n");
+                int second = LoadAt(" jmp 0\n");
+                above = 202 <= second && second <= 798 && second < LoadAt(" jmp 0\n");
+            }
+            Assert.True(above);
+        }
+
+        [Fact]
         public void FixedPlacementStepsBySeparation()
         {
             Separate(100);
@@ -66,6 +94,21 @@ namespace CorWX
             Assert.Equal(1, recorder.started);
             Assert.Equal(1, recorder.finished);
             Assert.Empty(recorder.errors);
+        }
+
+        [Fact]
+        public void EveryWarriorKeepsItsTurnWhenTheFirstDies()
+        {
+            engine.MaxCycles = 3;
+            Separate(100);
+            Load(" dat 0\n");
+            for (int i = 0; i < 3; i++)
+                Load("here jmp here\n");
+
+            engine.Start();
+
+            Assert.Equal(recorder.Painted(Engine.colors[1]), recorder.Painted(Engine.colors[2]));
+            Assert.Equal(recorder.Painted(Engine.colors[1]), recorder.Painted(Engine.colors[3]));
         }
 
         [Fact]
@@ -115,6 +158,36 @@ namespace CorWX
         }
 
         [Fact]
+        public void MultiplyKeepsTheProductInLargeCores()
+        {
+            engine.CoreSize = 100000;
+            engine.MaxCycles = 1;
+            Separate(100);
+            Load(" mul.ab #99999, 1\n dat #0, #99999\n");
+            Load(" jmp 0\n");
+
+            engine.Start();
+
+            Assert.Equal(1, engine.CoreAt(1).bNumber);
+        }
+
+        [Fact]
+        public void WriteLimitFoldsAnIndirectSum()
+        {
+            engine.ReadDistance = 400;
+            engine.WriteDistance = 400;
+            engine.MaxCycles = 1;
+            Separate(3999);
+            Load("ptr dat #0, #300\nstart mov.i $0, @ptr\nend start\n");
+            Load(" jmp 0\n");
+
+            engine.Start();
+
+            Assert.Equal(Engine.Opcode.MOV, engine.CoreAt(7900).opcode);
+            Assert.Equal(Engine.Opcode.DAT, engine.CoreAt(300).opcode);
+        }
+
+        [Fact]
         public void StepModeStopsAfterOneRound()
         {
             Separate(100);
@@ -141,8 +214,12 @@ namespace CorWX
         public void SettersFallBackToTheCoreSize()
         {
             engine.ReadDistance = 3000;
+            engine.WriteDistance = 0;
             engine.MaxLength = 9000;
 
+            Assert.Equal(8000, engine.ReadDistance);
+            Assert.Equal(8000, engine.WriteDistance);
+            engine.ReadDistance = 0;
             Assert.Equal(8000, engine.ReadDistance);
             Assert.Equal(8000, engine.MaxLength);
         }
@@ -166,12 +243,27 @@ namespace CorWX
             Assert.Equal(mov, engine.CoreAt(8999));
             Assert.Equal(0, engine.QueuesCount);
 
+            // Random cells: every opcode, modifier, mode and number must be possible.
             engine.InitialInstructionModifier = 2;
-            engine.RebuildCore();
-            HashSet<Engine.Instruction> cells = new HashSet<Engine.Instruction>();
-            for (int i = 0; i < 100; i++)
-                cells.Add(engine.CoreAt(i));
-            Assert.True(cells.Count > 50);
+            HashSet<int> opcodes = new HashSet<int>(), modifiers = new HashSet<int>(), modes = new HashSet<int>(), numbers = new HashSet<int>();
+            for (int round = 0; round < 10; round++)
+            {
+                engine.RebuildCore();
+                for (int i = 0; i < engine.CoreSize; i++)
+                {
+                    Engine.Instruction cell = engine.CoreAt(i);
+                    opcodes.Add((int)cell.opcode);
+                    modifiers.Add((int)cell.modifier);
+                    modes.Add((int)cell.aMode);
+                    modes.Add((int)cell.bMode);
+                    numbers.Add(cell.aNumber);
+                    numbers.Add(cell.bNumber);
+                }
+            }
+            Assert.Equal(Engine.opcode.Length, opcodes.Count);
+            Assert.Equal(Engine.modifier.Length, modifiers.Count);
+            Assert.Equal(Engine.mode.Length, modes.Count);
+            Assert.Contains(engine.CoreSize - 1, numbers);
         }
     }
 }

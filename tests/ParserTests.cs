@@ -13,6 +13,12 @@ namespace CorWX
             Assert.Equal("DAT.F #0, #0\r\nADD.AB #4, $-1\r\nMOV.AB #0, @-2\r\nJMP.A $-2, #0\r\n1", Assemble(source));
         }
 
+        [Fact]
+        public void ReplacesOnlyWholeNamesInEquBodies()
+        {
+            Assert.Equal("DAT.F #0, #9\r\n0", Assemble("step EQU 4\nstep2 EQU step*2\nx EQU step2+1\n dat #x\n"));
+        }
+
         [Theory]
         [InlineData(true, " add 1, 2", "ADD.F $1, $2\r\n")]
         [InlineData(false, " add 1, 2", "ADD.B $1, $2\r\n")]
