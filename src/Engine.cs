@@ -496,8 +496,8 @@ namespace CorWX
                     if (right - left >= 0) skip.Add(i);
                 }
                 if (0 == skip.Count) return (ErrorState.MinDistance);
-                // Next is exclusive at its upper bound, so it is given one past the last gap
-                // listed in skip, and below one past the gap's right end.
+                // Next is exclusive at its upper bound, so it is given one past the last index of
+                // skip here, and one past the gap's right end below.
                 i = skip[randomizer.Next(0, skip.Count)];
                 left = gaps[i].left;
                 right = gaps[i].right;

@@ -83,6 +83,17 @@ namespace CorWX
             engine.RebuildCore();
         }
 
+        /// <summary>
+        /// Places the warriors at 0, separation + 1, ... and runs the battle on this thread.
+        /// </summary>
+        protected void Battle(int separation, params string[] warriors)
+        {
+            Separate(separation);
+            foreach (string warrior in warriors)
+                Assert.Equal(Engine.ErrorState.Normal, Load(warrior));
+            engine.Start();
+        }
+
         private Stream Parse(string source)
         {
             return (new Parser(engine).Parse(new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(source)))));

@@ -81,11 +81,7 @@ namespace CorWX
         [Fact]
         public void TheWarriorThatDiesLeavesTheOtherAlone()
         {
-            Separate(100);
-            Load(" dat 0\n");
-            Load(" jmp 0\n");
-
-            engine.Start();
+            Battle(100, " dat 0\n", " jmp 0\n");
 
             Engine.Warrior winner;
             Assert.Equal(1, engine.QueuesCount);
@@ -100,12 +96,7 @@ namespace CorWX
         public void EveryWarriorKeepsItsTurnWhenTheFirstDies()
         {
             engine.MaxCycles = 3;
-            Separate(100);
-            Load(" dat 0\n");
-            for (int i = 0; i < 3; i++)
-                Load("here jmp here\n");
-
-            engine.Start();
+            Battle(100, " dat 0\n", "here jmp here\n", "here jmp here\n", "here jmp here\n");
 
             Assert.Equal(recorder.Painted(Engine.colors[1]), recorder.Painted(Engine.colors[2]));
             Assert.Equal(recorder.Painted(Engine.colors[1]), recorder.Painted(Engine.colors[3]));
@@ -115,11 +106,7 @@ namespace CorWX
         public void TwoLoopersTieAtMaxCycles()
         {
             engine.MaxCycles = 50;
-            Separate(100);
-            Load(" jmp 0\n");
-            Load(" jmp 0\n");
-
-            engine.Start();
+            Battle(100, " jmp 0\n", " jmp 0\n");
 
             Assert.Equal(2, engine.QueuesCount);
             Assert.Equal(50, recorder.cycles);
@@ -130,11 +117,7 @@ namespace CorWX
         {
             engine.MaxProcesses = 5;
             engine.MaxCycles = 20;
-            Separate(100);
-            Load(" spl 0\n jmp -1\n");
-            Load(" jmp 0\n");
-
-            engine.Start();
+            Battle(100, " spl 0\n jmp -1\n", " jmp 0\n");
 
             Engine.Warrior splitter;
             engine.QueuesAtID(0, out splitter);
@@ -145,11 +128,7 @@ namespace CorWX
         [Fact]
         public void DivisionByZeroEndsTheProcess()
         {
-            Separate(100);
-            Load(" div #0, 1\n jmp -1\n");
-            Load(" jmp 0\n");
-
-            engine.Start();
+            Battle(100, " div #0, 1\n jmp -1\n", " jmp 0\n");
 
             Engine.Warrior survivor;
             Assert.Equal(1, engine.QueuesCount);
@@ -162,11 +141,7 @@ namespace CorWX
         {
             engine.CoreSize = 100000;
             engine.MaxCycles = 1;
-            Separate(100);
-            Load(" mul.ab #99999, 1\n dat #0, #99999\n");
-            Load(" jmp 0\n");
-
-            engine.Start();
+            Battle(100, " mul.ab #99999, 1\n dat #0, #99999\n", " jmp 0\n");
 
             Assert.Equal(1, engine.CoreAt(1).bNumber);
         }
@@ -177,11 +152,7 @@ namespace CorWX
             engine.ReadDistance = 400;
             engine.WriteDistance = 400;
             engine.MaxCycles = 1;
-            Separate(3999);
-            Load("ptr dat #0, #300\nstart mov.i $0, @ptr\nend start\n");
-            Load(" jmp 0\n");
-
-            engine.Start();
+            Battle(3999, "ptr dat #0, #300\nstart mov.i $0, @ptr\nend start\n", " jmp 0\n");
 
             Assert.Equal(Engine.Opcode.MOV, engine.CoreAt(7900).opcode);
             Assert.Equal(Engine.Opcode.DAT, engine.CoreAt(300).opcode);
