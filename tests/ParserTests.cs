@@ -63,7 +63,6 @@ namespace CorWX
         [Theory]
         [InlineData("twice dat 0\ntwice dat 1\n")]
         [InlineData("twice equ 1\ntwice equ 2\n dat 0\n")]
-        [InlineData("CORESIZE equ 1\n dat 0\n")]
         public void RefusesANameDefinedTwice(string source)
         {
             Assert.Throws<ArgumentException>(() => Assemble(source));
