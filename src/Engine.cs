@@ -280,6 +280,9 @@ namespace CorWX
 
         private List<Gap> gaps;
 
+        // How many warriors were loaded since the core was last rebuilt; the next one's id.
+        private int loaded;
+
         /// <summary>
         /// Rebuilds the core to coreSize cells, clears all warriors and placement gaps, and resets
         /// the cycle count. InitialInstructionModifier picks the fill: 0 the initial instruction, 1
@@ -312,6 +315,7 @@ namespace CorWX
             }
             Queues = new List<Warrior>();
             gaps = new List<Gap>();
+            loaded = 0;
             switch (SeparationModifier)
             {
                 case (0):
@@ -517,10 +521,12 @@ namespace CorWX
                 else if (right - (start + minDistance + 1) >= 0) gaps.Add(new Gap(start + minDistance + 1, right));
             }
 
-            // The warrior id is its position in Queues at load time; the color repeats after the
-            // 12 entries of colors.
-            Queues.Add(new Warrior(maxProcesses, Convert.ToByte(Queues.Count)));
-            Queues[Queues.Count - 1].color = colors[(Queues.Count - 1) % colors.Length];
+            // The warrior id counts the warriors loaded since the core was last rebuilt, so it
+            // stays unique when warriors have died; the color repeats after the 12 entries of
+            // colors.
+            Queues.Add(new Warrior(maxProcesses, Convert.ToByte(loaded)));
+            Queues[Queues.Count - 1].color = colors[loaded % colors.Length];
+            loaded++;
             for (int i = 0; i < tempInst.Count; i++)
             {
                 // Addresses wrap modulo coreSize, so a program near the end of the core continues

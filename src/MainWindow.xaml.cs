@@ -175,7 +175,7 @@ namespace CorWX
                 return;
             }
             Engine.Warrior warrior;
-            engine.QueuesAtID(engine.QueuesCount - 1, out warrior);
+            engine.QueuesAtID(names.Count, out warrior);
             names.Add(Path.GetFileName(dialog.FileName));
             sources.Add(File.ReadAllText(dialog.FileName));
             loads.Add(load);

@@ -93,6 +93,18 @@ namespace CorWX
         }
 
         [Fact]
+        public void AWarriorLoadedAfterADeathTakesANewIdAndColour()
+        {
+            Battle(100, " dat 0\n", " jmp 0\n");
+            Assert.Equal(Engine.ErrorState.Normal, Load("x spl x\n"));
+
+            Engine.Warrior old, added;
+            Assert.True(engine.QueuesAtID(1, out old));
+            Assert.True(engine.QueuesAtID(2, out added));
+            Assert.NotEqual(old.color, added.color);
+        }
+
+        [Fact]
         public void EveryWarriorKeepsItsTurnWhenTheFirstDies()
         {
             engine.MaxCycles = 3;
