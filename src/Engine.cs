@@ -416,24 +416,24 @@ namespace CorWX
             int start = 0;
             StreamReader reader = new StreamReader(stream);
             StringBuilder temp = new StringBuilder();
-            // Peek returns -1 at the end of the stream, which is not a digit, so a stream without
-            // a start line keeps reading past the end.
+            // Peek returns -1 at the end of the stream, which is not a digit; the reads below stop
+            // at the end, and the empty opcode is refused, so a stream without a start line is too.
             while (!char.IsDigit((char)reader.Peek()))
             {
                 Instruction instruction = new Instruction();
                 temp = new StringBuilder();
-                while ((ushort)reader.Peek() != (ushort)'.') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)'.') temp.Append((char)reader.Read());
                 reader.Read();
                 for (int i = 0; i < opcode.Length; i++) if (opcode[i].ToString() == temp.ToString()) instruction.opcode = opcode[i];
-                if (instruction.opcode.ToString() == "") return (ErrorState.UndefinedInstruction);
+                if (instruction.opcode.ToString() != temp.ToString()) return (ErrorState.UndefinedInstruction);
                 temp = new StringBuilder();
-                while ((ushort)reader.Peek() != (ushort)' ') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)' ') temp.Append((char)reader.Read());
                 reader.Read();
                 for (int i = 0; i < modifier.Length; i++) if (modifier[i].ToString() == temp.ToString()) instruction.modifier = modifier[i];
-                if (instruction.modifier.ToString() == "") return (ErrorState.UndefinedInstruction);
+                if (instruction.modifier.ToString() != temp.ToString()) return (ErrorState.UndefinedInstruction);
                 if (!whatMode((char)reader.Read(), out instruction.aMode)) return (ErrorState.UndefinedInstruction);
                 temp = new StringBuilder();
-                while ((ushort)reader.Peek() != (ushort)',') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)',') temp.Append((char)reader.Read());
                 reader.Read();
                 if (!int.TryParse(temp.ToString(), out instruction.aNumber)) return (ErrorState.UndefinedInstruction);
                 while (instruction.aNumber < 0) instruction.aNumber += coreSize;
@@ -442,7 +442,7 @@ namespace CorWX
                 reader.Read();
                 if (!whatMode((char)reader.Read(), out instruction.bMode)) return (ErrorState.UndefinedInstruction);
                 temp = new StringBuilder();
-                while ((ushort)reader.Peek() != (ushort)'\r') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)'\r') temp.Append((char)reader.Read());
                 // Two reads consume the CR LF line end; files with bare LF line ends are not
                 // recognised.
                 reader.Read();
@@ -759,7 +759,8 @@ namespace CorWX
                         case (Modifier.F):
                         case (Modifier.X):
                         case (Modifier.I):
-                            if (EMI94Comparator(operand2Register.aNumber, 0, opcodeRegister.opcode) && EMI94Comparator(operand2Register.bNumber, 0, opcodeRegister.opcode)) warrior.PushTask((PC + operand1Read) % coreSize);
+                            // JMZ jumps when both fields are zero, JMN when either is nonzero.
+                            if (opcodeRegister.opcode == Opcode.JMZ ? EMI94Comparator(operand2Register.aNumber, 0, opcodeRegister.opcode) && EMI94Comparator(operand2Register.bNumber, 0, opcodeRegister.opcode) : EMI94Comparator(operand2Register.aNumber, 0, opcodeRegister.opcode) || EMI94Comparator(operand2Register.bNumber, 0, opcodeRegister.opcode)) warrior.PushTask((PC + operand1Read) % coreSize);
                             else warrior.PushTask((PC + 1) % coreSize);
                             break;
                         default:
@@ -795,7 +796,7 @@ namespace CorWX
                             operand2Register.aNumber = (operand2Register.aNumber - 1 + coreSize) % coreSize;
                             Core[(PC + operand2Write) % coreSize].bNumber = (Core[(PC + operand2Write) % coreSize].bNumber - 1 + coreSize) % coreSize;
                             operand2Register.bNumber = (operand2Register.bNumber - 1 + coreSize) % coreSize;
-                            if (EMI94Comparator(operand2Register.aNumber, 0, opcodeRegister.opcode) && EMI94Comparator(operand2Register.bNumber, 0, opcodeRegister.opcode)) warrior.PushTask((PC + operand1Read) % coreSize);
+                            if (EMI94Comparator(operand2Register.aNumber, 0, opcodeRegister.opcode) || EMI94Comparator(operand2Register.bNumber, 0, opcodeRegister.opcode)) warrior.PushTask((PC + operand1Read) % coreSize);
                             else warrior.PushTask((PC + 1) % coreSize);
                             break;
                         default:

@@ -286,8 +286,7 @@ namespace CorWX
             switch (setup.comboBoxInitialInstruction.SelectedIndex)
             {
                 case (0):
-                    // SEQ is CMP, as the Parser reads it; a name the engine lacks stays DAT, as in
-                    // the Loader.
+                    // SEQ is CMP, as the Parser reads it; a name the engine lacks stays DAT.
                     string name = (string)setup.comboBoxOpcode.SelectedValue;
                     if (name == "SEQ") name = "CMP";
                     for (int i = 0; i < Engine.opcode.Length; i++) if (Engine.opcode[i].ToString() == name) instruction.opcode = Engine.opcode[i];

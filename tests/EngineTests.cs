@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -74,6 +76,17 @@ namespace CorWX
             Assert.Equal(Engine.ErrorState.Separation, Load(" dat 0\n dat 0\n dat 0\n"));
             Assert.Equal(0, engine.QueuesCount);
         }
+
+        [Theory]
+        [InlineData("MOV.I $0, $1\r\n")]
+        [InlineData("MOV.I $0")]
+        [InlineData("FOO.I $0, $1\r\n0")]
+        [InlineData("MOV.Q $0, $1\r\n0")]
+        public void RefusesAMalformedLoad(string load)
+        {
+            Assert.Equal(Engine.ErrorState.UndefinedInstruction, engine.Loader(new MemoryStream(Encoding.ASCII.GetBytes(load))));
+            Assert.Equal(0, engine.QueuesCount);
+        }
     }
 
     public class BattleTests : EngineTest
@@ -146,6 +159,18 @@ namespace CorWX
             Assert.Equal(1, engine.QueuesCount);
             Assert.True(engine.QueuesAtID(1, out survivor));
             Assert.Contains(new KeyValuePair<byte, bool>(0, false), recorder.taskChanges);
+        }
+
+        [Theory]
+        [InlineData(" jmn.f 2, 3\n dat 0\n jmp 0\n dat #0, #1\n")]
+        [InlineData(" djn.f 2, 3\n dat 0\n jmp 0\n dat #1, #5\n")]
+        public void JumpsWhenEitherFieldIsNonzero(string source)
+        {
+            // One field of the tested cell is zero (after DJN's decrement), the other is not.
+            engine.MaxCycles = 5;
+            Battle(100, source, " jmp 0\n");
+
+            Assert.Equal(2, engine.QueuesCount);
         }
 
         [Fact]
