@@ -422,18 +422,18 @@ namespace CorWX
             {
                 Instruction instruction = new Instruction();
                 temp = new StringBuilder();
-                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)'.') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && reader.Peek() != '.') temp.Append((char)reader.Read());
                 reader.Read();
                 for (int i = 0; i < opcode.Length; i++) if (opcode[i].ToString() == temp.ToString()) instruction.opcode = opcode[i];
                 if (instruction.opcode.ToString() != temp.ToString()) return (ErrorState.UndefinedInstruction);
                 temp = new StringBuilder();
-                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)' ') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && reader.Peek() != ' ') temp.Append((char)reader.Read());
                 reader.Read();
                 for (int i = 0; i < modifier.Length; i++) if (modifier[i].ToString() == temp.ToString()) instruction.modifier = modifier[i];
                 if (instruction.modifier.ToString() != temp.ToString()) return (ErrorState.UndefinedInstruction);
                 if (!whatMode((char)reader.Read(), out instruction.aMode)) return (ErrorState.UndefinedInstruction);
                 temp = new StringBuilder();
-                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)',') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && reader.Peek() != ',') temp.Append((char)reader.Read());
                 reader.Read();
                 if (!int.TryParse(temp.ToString(), out instruction.aNumber)) return (ErrorState.UndefinedInstruction);
                 while (instruction.aNumber < 0) instruction.aNumber += coreSize;
@@ -442,7 +442,7 @@ namespace CorWX
                 reader.Read();
                 if (!whatMode((char)reader.Read(), out instruction.bMode)) return (ErrorState.UndefinedInstruction);
                 temp = new StringBuilder();
-                while (!reader.EndOfStream && (ushort)reader.Peek() != (ushort)'\r') temp.Append((char)reader.Read());
+                while (!reader.EndOfStream && reader.Peek() != '\r') temp.Append((char)reader.Read());
                 // Two reads consume the CR LF line end; files with bare LF line ends are not
                 // recognised.
                 reader.Read();
