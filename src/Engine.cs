@@ -826,11 +826,12 @@ namespace CorWX
                             else warrior.PushTask((PC + 1) % coreSize);
                             break;
                         case (Modifier.F):
-                            if (EMI94Comparator(operand1Register.aNumber, operand2Register.aNumber, opcodeRegister.opcode) && EMI94Comparator(operand1Register.bNumber, operand2Register.bNumber, opcodeRegister.opcode)) warrior.PushTask((PC + 2) % coreSize);
+                            // CMP skips when both pairs are equal, SNE when either pair differs.
+                            if (opcodeRegister.opcode == Opcode.CMP ? EMI94Comparator(operand1Register.aNumber, operand2Register.aNumber, opcodeRegister.opcode) && EMI94Comparator(operand1Register.bNumber, operand2Register.bNumber, opcodeRegister.opcode) : EMI94Comparator(operand1Register.aNumber, operand2Register.aNumber, opcodeRegister.opcode) || EMI94Comparator(operand1Register.bNumber, operand2Register.bNumber, opcodeRegister.opcode)) warrior.PushTask((PC + 2) % coreSize);
                             else warrior.PushTask((PC + 1) % coreSize);
                             break;
                         case (Modifier.X):
-                            if (EMI94Comparator(operand1Register.aNumber, operand2Register.bNumber, opcodeRegister.opcode) && EMI94Comparator(operand1Register.bNumber, operand2Register.aNumber, opcodeRegister.opcode)) warrior.PushTask((PC + 2) % coreSize);
+                            if (opcodeRegister.opcode == Opcode.CMP ? EMI94Comparator(operand1Register.aNumber, operand2Register.bNumber, opcodeRegister.opcode) && EMI94Comparator(operand1Register.bNumber, operand2Register.aNumber, opcodeRegister.opcode) : EMI94Comparator(operand1Register.aNumber, operand2Register.bNumber, opcodeRegister.opcode) || EMI94Comparator(operand1Register.bNumber, operand2Register.aNumber, opcodeRegister.opcode)) warrior.PushTask((PC + 2) % coreSize);
                             else warrior.PushTask((PC + 1) % coreSize);
                             break;
                         case (Modifier.I):

@@ -173,6 +173,19 @@ namespace CorWX
             Assert.Equal(2, engine.QueuesCount);
         }
 
+        [Theory]
+        [InlineData("start sne.f x, y\n dat 0\n jmp start\nx dat 1, 2\ny dat 1, 3\n end start\n", 2)]
+        [InlineData("start sne.x x, y\n dat 0\n jmp start\nx dat 1, 2\ny dat 2, 3\n end start\n", 2)]
+        [InlineData("start cmp.f x, y\n dat 0\n jmp start\nx dat 1, 2\ny dat 1, 3\n end start\n", 1)]
+        public void SneSkipsWhenEitherPairDiffersAndCmpWhenBothAreEqual(string source, int left)
+        {
+            // One pair matches and the other differs: a skip lands on the loop, no skip on the dat.
+            engine.MaxCycles = 5;
+            Battle(100, source, " jmp 0\n");
+
+            Assert.Equal(left, engine.QueuesCount);
+        }
+
         [Fact]
         public void MultiplyKeepsTheProductInLargeCores()
         {
